@@ -8,6 +8,22 @@ using Agilent.SYVOTOR.Instrument;
 namespace Agilent.SYVOTOR.Hardware
 {
 	/// <summary>
+	/// A table entry's key; it also serves as the Hashtable key, so it overrides Equals and
+	/// GetHashCode.
+	/// </summary>
+	internal interface ICalTableKey
+	{
+		void Load(BinaryReader reader, int version);
+		void Save(BinaryWriter writer);
+	}
+
+	internal interface ICalTableValue
+	{
+		void Load(BinaryReader reader, int version);
+		void Save(BinaryWriter writer);
+	}
+
+	/// <summary>
 	/// Correction entries are kept in a Hashtable and persisted as one binary file in the
 	/// generator's memory. Subclasses supply the key and value types.
 	/// </summary>
@@ -174,6 +190,49 @@ namespace Agilent.SYVOTOR.Hardware
 			}
 
 			return a;
+		}
+	}
+
+	/// <summary>
+	/// IQ imbalance corrections: for each band and attenuator, magnitude and phase fitted over
+	/// frequency.
+	/// </summary>
+	internal class IQImbalanceCalTable : CalTable
+	{
+		public IQImbalanceCalTable(SignalGenerator sg) : base(sg)
+		{
+			m_filename = "IQImbalanceCal";
+		}
+
+		protected override ICalTableKey NewKey()
+		{
+			return new IQImbalanceCalTableKey();
+		}
+
+		protected override ICalTableValue NewValue()
+		{
+			return new IQImbalanceCalTableValue();
+		}
+
+		public void Add(short band, short attenuator, double[] frequencies, double[] beta, double[] theta, ushort order)
+		{
+			if (!m_initialized)
+			{
+				Read();
+			}
+
+			m_entries[new IQImbalanceCalTableKey(band, attenuator)] = new IQImbalanceCalTableValue(
+				LeastSquaresFit(frequencies, beta, order), LeastSquaresFit(frequencies, theta, order));
+		}
+
+		public IQImbalanceCalTableValue Find(short band, short attenuator)
+		{
+			if (!m_initialized)
+			{
+				Read();
+			}
+
+			return (IQImbalanceCalTableValue)m_entries[new IQImbalanceCalTableKey(band, attenuator)];
 		}
 	}
 
