@@ -26,13 +26,14 @@ namespace Agilent.TMFramework.InstrumentIO
 		public DirectIO ProvideDirectIO(string address)
 		{
 			VisaResourceName name = new VisaResourceName(address);
+			string key = name.ToString();
 			lock (m_sessions)
 			{
 				DirectIO session;
-				if (!m_sessions.TryGetValue(name.ToString(), out session))
+				if (!m_sessions.TryGetValue(key, out session))
 				{
 					session = new DirectIO(name);
-					m_sessions.Add(name.ToString(), session);
+					m_sessions.Add(key, session);
 				}
 				return session;
 			}
