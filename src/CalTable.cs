@@ -113,8 +113,8 @@ namespace Agilent.SYVOTOR.Hardware
 			
 			writer.Write(m_filename);
 			// Read passes this version to every Load call.
-			writer.Write((System.Int32)1);
-			writer.Write((System.Int32)m_entries.Count);
+			writer.Write(1);
+			writer.Write(m_entries.Count);
 
 			IDictionaryEnumerator enumerator = m_entries.GetEnumerator();
 
@@ -309,7 +309,7 @@ namespace Agilent.SYVOTOR.Hardware
 
 		public void Load(BinaryReader reader, int version)
 		{
-			int betaCount = (int)reader.ReadByte();
+			int betaCount = reader.ReadByte();
 			m_aBeta = new float[betaCount];
 
 			for (int i = 0; i < betaCount; ++i)
@@ -317,7 +317,7 @@ namespace Agilent.SYVOTOR.Hardware
 				m_aBeta[i] = reader.ReadSingle();
 			}
 
-			int thetaCount = (int)reader.ReadByte();
+			int thetaCount = reader.ReadByte();
 			m_aTheta = new float[thetaCount];
 
 			for (int i = 0; i < thetaCount; ++i)
